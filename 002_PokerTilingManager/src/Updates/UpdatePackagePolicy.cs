@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
+using System.IO;
 using System.Security.Cryptography;
 
 namespace PokerTilingManager.Updates;
