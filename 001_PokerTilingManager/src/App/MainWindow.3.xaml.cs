@@ -12,6 +12,8 @@ namespace PokerTilingManager.App;
 
 public partial class MainWindow : Window
     {
+        [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern IntPtr GetForegroundWindow();
+
         private Button ToolButton(string label, bool primary)
         {
             var button = new Button { Content = label, Style = (Style)FindResource(primary ? "PrimaryButton" : "SubtleButton"), Margin = new Thickness(0, 0, 8, 6) };
