@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using System.Windows.Markup;
 using PokerTilingManager.Models;

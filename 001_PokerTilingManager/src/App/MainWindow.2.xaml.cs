@@ -164,7 +164,7 @@ public partial class MainWindow : Window
                     : $"This would place a space below the usable height of its screen. Try a larger screen or less dense preset.\n{RequiredTileSpace(LayoutPresets.Metrics((LayoutPreset)preset.SelectedIndex))}");
             // Any change of screens or preset replaces the typed name with the preset's default
             // name.
-            if (preset.SelectedItem is LayoutPresetOption selected) name.Text = selected.DefaultName;
+            if (preset.SelectedItem is LayoutPreset selected) name.Text = selected.DefaultName;
             DrawPreview(preview, proposed, scopedScreens);
         }
         // This fills the preview once before the dialog shows, since no selection change has fired
@@ -183,6 +183,32 @@ public partial class MainWindow : Window
         await CreatePresetLayoutAsync(name.Text.Trim(), proposed);
     }
 
+    private static string RequiredTileSpace(TablePixelSize size) =>
+        $"This preset needs each screen to have at least 100 × 100 px of usable area and at most 36 spaces in all; it aims for tables of {size.Width} × {size.Height} px.";
+
+    /// <summary>Draws the screens side by side as they are arranged, scaled into the preview, with the proposed spaces on them.</summary>
+    private void DrawPreview(Canvas preview, IReadOnlyList<TilingSlot> slots, IReadOnlyList<WinForms.Screen> screens)
+    {
+        preview.Children.Clear();
+        if (screens.Count == 0) return;
+        int left = screens.Min(s => s.WorkingArea.Left), top = screens.Min(s => s.WorkingArea.Top);
+        double scale = Math.Min(preview.Width / (screens.Max(s => s.WorkingArea.Right) - left), preview.Height / (screens.Max(s => s.WorkingArea.Bottom) - top));
+        void Add(double x, double y, double width, double height, Brush fill, Brush stroke)
+        {
+            var shape = new Rectangle { Width = Math.Max(1, width * scale), Height = Math.Max(1, height * scale), Fill = fill, Stroke = stroke, StrokeThickness = 1 };
+            Canvas.SetLeft(shape, x * scale);
+            Canvas.SetTop(shape, y * scale);
+            preview.Children.Add(shape);
+        }
+        foreach (var screen in screens)
+        {
+            var area = screen.WorkingArea;
+            Add(area.Left - left, area.Top - top, area.Width, area.Height, (Brush)FindResource("PanelBrush"), Brushes2.Gray);
+            foreach (var slot in slots.Where(s => s.MonitorDeviceName == screen.DeviceName))
+                Add(area.Left - left + slot.X, area.Top - top + slot.Y, slot.Width, slot.Height, (Brush)FindResource("AccentBrush"), Brushes2.White);
+        }
+    }
+
     private async Task CreatePresetLayoutAsync(string name, List<TilingSlot> slots)
     {
         if (slots.Count == 0) return;
@@ -194,11 +220,11 @@ public partial class MainWindow : Window
             Guid.NewGuid().ToString("N"),
             name,
             slots[0].MonitorDeviceName,
-            columns: 2,
-            rows: 2,
-            priority: slots.Select(s => s.Slot).ToList(),
-            slots: [.. slots],
-            monitorIdentity: slots[0].MonitorIdentity);
+            Columns: 2,
+            Rows: 2,
+            PriorityOrder: slots.Select(s => s.Slot).ToList(),
+            Slots: [.. slots],
+            MonitorIdentity: slots[0].MonitorIdentity);
         // The engine is paused before the new layout becomes active, matching the "Tiling is
         // paused" status.
         _engine.SetEnabled(false);

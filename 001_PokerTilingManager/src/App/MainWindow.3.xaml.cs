@@ -221,7 +221,7 @@ public partial class MainWindow : Window
         {
             // Alt combinations arrive as Key.System, with the real key in SystemKey.
             var key = e.Key == System.Windows.Input.Key.System ? e.SystemKey : e.Key;
-            var binding = _tableHotkeyBindings.FirstOrDefault(b => (System.Windows.Input.Key)b.Key == key);
+            var binding = _tableHotkeyBindings.FirstOrDefault(b => System.Windows.Input.KeyInterop.KeyFromVirtualKey(b.VirtualKey) == key);
             if (binding is null) return;
             e.Handled = true;
             await RunTableHotkeyAsync(binding, GetForegroundWindow());

@@ -310,7 +310,7 @@ public partial class MainWindow : Window
 		await SaveAsync(recordHistory: true);
 	}
 
-	private async Task SaveAsync(bool recordHistory = true)
+	private async Task SaveAsync(bool recordHistory = true, bool silent = false)
 	{
 		if (_layouts.Count == 0)
 			return;
@@ -319,7 +319,7 @@ public partial class MainWindow : Window
 		bool hadSettingsWarning = _settingsWarning is not null;
 		var activeLayout = CaptureActiveLayout();
 		ReplaceActiveLayout(activeLayout);
-		if (_historyReady && recordHistory)
+		if (_historyReady && recordHistory && !silent)
 			_editHistory.Record(CaptureLayoutSnapshot());
 		UpdateHistoryButtons();
 		RefreshLayoutMonitorWarning();

@@ -1,7 +1,9 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows;
+using PokerTilingManager.Models;
 using PokerTilingManager.Services;
+using Rectangle = System.Drawing.Rectangle;
 namespace PokerTilingManager.App;
 
 public partial class MainWindow : Window
@@ -120,4 +122,75 @@ public partial class MainWindow : Window
 
     private sealed partial record SlotChoice(int Number, string Label);
 
+    private sealed partial record SlotChoice
+    {
+        public override string ToString() => Label;
+    }
+
+	sealed record CanvasScreen(string DeviceName, Rectangle WorkingArea);
+
+	async void ArrangeSelected_Click(object sender, RoutedEventArgs e)
+	{
+		var selectedIds = PriorityList.SelectedItems.OfType<PriorityItem>().Select(i => i.Slot).ToHashSet();
+		var selectedSlots = _slots.Where(s => selectedIds.Contains(s.Slot)).ToList();
+		var requested = (ArrangementPicker.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString();
+		if (!Enum.TryParse<SectionArrangement>(requested, out var arrangement)) return;
+		if (!LayoutEditing.TryArrange(selectedSlots, arrangement, out var arranged, out var error))
+		{
+			StatusText.Text = error;
+			return;
+		}
+		// Every arranged section is checked before any is written back, so either all selected
+		// sections change or none do.
+		if (arranged.Any(s => !TableTilingEngine.CanPlaceSlot(s, MonitorScreenResolver.FindForSlot(s))))
+		{
+			StatusText.Text = "Selected sections must fit a connected screen before arranging. No sections were changed.";
+			return;
+		}
+		foreach (var slot in arranged)
+			_slots[_slots.FindIndex(s => s.Slot == slot.Slot)] = slot;
+		Render();
+		await ApplyConfigurationAsync();
+	}
+
+    private async Task RestoreBackupAsync(SettingsStore.BackupEntry chosen) {
+        var backup = await _settingsStore.ReadBackupAsync(chosen);
+        if (backup is null) { StatusText.Text = _settingsStore.LastError ?? "Backup unavailable; no layouts changed."; return; }
+        // Restored settings enter the app only if persisted without error.
+        var (activeId, restoredLayouts) = TilingLayoutProfiles.Normalize(backup);
+        // Only layouts and the active id come from the backup. The other settings keep their
+        // current session values, and auto-tiling is forced off.
+        var restored = backup with { Layouts = restoredLayouts, ActiveLayoutId = activeId, AutoTileEnabled = false, PlayerLookupMode = _playerNameClipboard.Mode, SnapToGridEnabled = SnapGridCheck.IsChecked == true, GridSize = GridStep, AutomaticLayoutsEnabled = _automaticLayoutsEnabled, AutomaticLayoutRules = [.. _automaticRules], TableHotkeysEnabled = _tableHotkeysEnabled, TableHotkeys = [.. _tableHotkeyBindings] };
+        await _settingsStore.SaveRecoveredAsync(restored);
+        if (_settingsStore.LastError is not null) { StatusText.Text = _settingsStore.LastError; return; }
+        // Matches the AutoTileEnabled = false that was just saved.
+        _engine.SetEnabled(false);
+        LoadSnapshot(new LayoutSnapshot(activeId, restoredLayouts));
+        _settingsWarning = null;
+        // The restored state is recorded after loading, which is what makes the promised Undo
+        // available.
+        _editHistory.Record(CaptureLayoutSnapshot());
+        UpdateHistoryButtons();
+        UpdateToggleState();
+        StatusText.Text = "Layouts restored. Tiling is paused; review the screens before enabling it. Undo is available.";
+    }
+
+	sealed record MonitorItem(string DeviceName, string Label)
+	{
+		public override string ToString() => Label;
+	}
+	sealed record CanvasViewItem(string? DeviceName, string Label)
+	{
+		public override string ToString() => Label;
+	}
+
+	sealed record LayoutItem(string Id, string Name)
+	{
+		public override string ToString() => Name;
+	}
+
+	sealed record PriorityItem(int Slot, int Priority)
+	{
+		public override string ToString() => $"Priority {Priority}: Section {Slot}";
+	}
 }

@@ -75,28 +75,6 @@ public partial class MainWindow : Window {
         await ApplyConfigurationAsync();
     }
 
-    private async Task RestoreBackupAsync(SettingsStore.BackupEntry chosen) {
-        var backup = await _settingsStore.ReadBackupAsync(chosen);
-        if (backup is null) { StatusText.Text = _settingsStore.LastError ?? "Backup unavailable; no layouts changed."; return; }
-        // Restored settings enter the app only if persisted without error.
-        var (activeId, restoredLayouts) = TilingLayoutProfiles.Normalize(backup);
-        // Only layouts and the active id come from the backup. The other settings keep their
-        // current session values, and auto-tiling is forced off.
-        var restored = backup with { Layouts = restoredLayouts, ActiveLayoutId = activeId, AutoTileEnabled = false, PlayerLookupMode = _playerNameClipboard.Mode, SnapToGridEnabled = SnapGridCheck.IsChecked == true, GridSize = GridStep, AutomaticLayoutsEnabled = _automaticLayoutsEnabled, AutomaticLayoutRules = [.. _automaticRules], TableHotkeysEnabled = _tableHotkeysEnabled, TableHotkeys = [.. _tableHotkeyBindings] };
-        await _settingsStore.SaveRecoveredAsync(restored);
-        if (_settingsStore.LastError is not null) { StatusText.Text = _settingsStore.LastError; return; }
-        // Matches the AutoTileEnabled = false that was just saved.
-        _engine.SetEnabled(false);
-        LoadSnapshot(new LayoutSnapshot(activeId, restoredLayouts));
-        _settingsWarning = null;
-        // The restored state is recorded after loading, which is what makes the promised Undo
-        // available.
-        _editHistory.Record(CaptureLayoutSnapshot());
-        UpdateHistoryButtons();
-        UpdateToggleState();
-        StatusText.Text = "Layouts restored. Tiling is paused; review the screens before enabling it. Undo is available.";
-    }
-
     private async void OnPreviewKeyDown(object s, KeyEventArgs e) {
         if (!_tableHotkeysEnabled || Keyboard.Modifiers != (ModifierKeys.Control | ModifierKeys.Alt)) return;
         // While Alt is held, WPF reports Key.System and puts the real key in SystemKey.

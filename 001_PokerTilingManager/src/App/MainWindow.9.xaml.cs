@@ -49,8 +49,6 @@ public partial class MainWindow
 	bool _startupTutorialChecked;
 	ApplicationUpdateResult? _lastSuccessfulUpdateCheck;
 
-	sealed record CanvasScreen(string DeviceName, Rectangle WorkingArea);
-
 	/// <summary>
 	/// Any grid tag other than 10 or 50, including no selection, means 20.
 	/// </summary>
@@ -203,30 +201,6 @@ public partial class MainWindow
 		_slots.Add(copy);
 		_priority.Add(copy.Slot);
 		Render(copy.Slot);
-		await ApplyConfigurationAsync();
-	}
-
-	async void ArrangeSelected_Click(object sender, RoutedEventArgs e)
-	{
-		var selectedIds = PriorityList.SelectedItems.OfType<PriorityItem>().Select(i => i.Slot).ToHashSet();
-		var selectedSlots = _slots.Where(s => selectedIds.Contains(s.Slot)).ToList();
-		var requested = (ArrangementPicker.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString();
-		if (!Enum.TryParse<SectionArrangement>(requested, out var arrangement)) return;
-		if (!LayoutEditing.TryArrange(selectedSlots, arrangement, out var arranged, out var error))
-		{
-			StatusText.Text = error;
-			return;
-		}
-		// Every arranged section is checked before any is written back, so either all selected
-		// sections change or none do.
-		if (arranged.Any(s => !TableTilingEngine.CanPlaceSlot(s, MonitorScreenResolver.FindForSlot(s))))
-		{
-			StatusText.Text = "Selected sections must fit a connected screen before arranging. No sections were changed.";
-			return;
-		}
-		foreach (var slot in arranged)
-			_slots[_slots.FindIndex(s => s.Slot == slot.Slot)] = slot;
-		Render();
 		await ApplyConfigurationAsync();
 	}
 
@@ -1524,23 +1498,4 @@ public partial class MainWindow
 
 	void Exit_Click(object sender, RoutedEventArgs e) =>
 		((App)System.Windows.Application.Current).ExitApplication();
-
-	sealed record MonitorItem(string DeviceName, string Label)
-	{
-		public override string ToString() => Label;
-	}
-	sealed record CanvasViewItem(string? DeviceName, string Label)
-	{
-		public override string ToString() => Label;
-	}
-
-	sealed record LayoutItem(string Id, string Name)
-	{
-		public override string ToString() => Name;
-	}
-
-	sealed record PriorityItem(int Slot, int Priority)
-	{
-		public override string ToString() => $"Priority {Priority}: Section {Slot}";
-	}
 }

@@ -8,8 +8,12 @@ internal sealed record PresetScreen(string DeviceName, string Identity, int Widt
 internal sealed record LayoutPreset(string Name, int TargetWidth, int TargetHeight)
 {
     public override string ToString() => Name;
+    /// <summary>The layout name the presets dialog suggests, such as "Balanced preset".</summary>
+    public string DefaultName => Name.Split(" · ")[0] + " preset";
+    /// <summary>Preset i is item i of LayoutPresets.Options, as the presets dialog lists them.</summary>
+    public static explicit operator LayoutPreset(int index) => LayoutPresets.Options[index];
 }
-internal static class LayoutPresets
+internal static partial class LayoutPresets
 {
     internal static readonly LayoutPreset[] Options =
     [
@@ -17,6 +21,9 @@ internal static class LayoutPresets
         new("Balanced · medium tables", 800, 600),
         new("Compact · more tables", 640, 480)
     ];
+
+    /// <summary>The table size a preset aims for on each screen.</summary>
+    internal static TablePixelSize Metrics(LayoutPreset preset) => new(preset.TargetWidth, preset.TargetHeight);
 
     internal static bool TryCreate(IReadOnlyList<PresetScreen> screens, LayoutPreset preset,
         out List<TilingSlot> slots, out string error)
