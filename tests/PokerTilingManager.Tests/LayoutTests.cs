@@ -156,6 +156,15 @@ public class LayoutTests
     }
 
     [Fact]
+    public void ThePresetsDialogsIndexNamesTheListedPreset()
+    {
+        var balanced = (LayoutPreset)1;
+        Assert.Same(LayoutPresets.Options[1], balanced);
+        Assert.Equal("Balanced preset", balanced.DefaultName);
+        Assert.Equal(new TablePixelSize(800, 600), LayoutPresets.Metrics(balanced));
+    }
+
+    [Fact]
     public void AdjacentSpacesCopyTheSourceOnlyWhereTheyFit()
     {
         var source = Slot(1, 100, 0, 400, 300);
