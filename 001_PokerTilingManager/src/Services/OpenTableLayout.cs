@@ -93,7 +93,7 @@ internal static class OpenTableLayout
     }
 
     // Extended frame bounds for PokerStars and 888poker tables; the full window rectangle otherwise.
-    private static bool TryBounds(PokerTable table, out Rectangle bounds)
+    internal static bool TryBounds(PokerTable table, out Rectangle bounds)
     {
         bool ok = GetWindowRect(table.WindowHandle, out Rect rect);
         // Extended frame bounds leave out the invisible resize border, so saved slots match what

@@ -154,22 +154,16 @@ internal sealed class TableTilingEngine(Func<IReadOnlyList<PokerTable>> scan, bo
     private static string? Move(PokerTable table, TilingSlot slot, Forms.Screen screen)
     {
         var handle = table.WindowHandle;
-        if (IsIconic(handle) || !GetWindowRect(handle, out var window)) return null;
-        var visible = window;
-        // PokerStars and 888poker tables are placed by their visible frame, as capture reads them.
-        if (table.Site is PokerSite.PokerStars or PokerSite.EightEightPoker
-            && DwmGetWindowAttribute(handle, 9 /* extended frame bounds */, out var frame, Marshal.SizeOf<Rect>()) == 0)
-        {
-            visible = frame;
-        }
+        // Tables are placed by the bounds capture reads, so a captured layout puts them back exactly.
+        if (IsIconic(handle) || !GetWindowRect(handle, out var window) || !OpenTableLayout.TryBounds(table, out var visible)) return null;
         var area = screen.WorkingArea;
         int left = area.Left + slot.X, top = area.Top + slot.Y;
-        if (visible.Left == left && visible.Top == top && visible.Right - visible.Left == slot.Width && visible.Bottom - visible.Top == slot.Height) return null;
+        if (visible == new System.Drawing.Rectangle(left, top, slot.Width, slot.Height)) return null;
         if (WindowAccess.IsHigherIntegrity(handle) == true)
             return "A poker client runs as administrator. Windows lets only Poker Tiling Manager started as administrator move its tables.";
         const uint NoZOrder = 0x0004, NoActivate = 0x0010, NoOwnerZOrder = 0x0200;
-        int width = slot.Width + (window.Right - window.Left) - (visible.Right - visible.Left);
-        int height = slot.Height + (window.Bottom - window.Top) - (visible.Bottom - visible.Top);
+        int width = slot.Width + (window.Right - window.Left) - visible.Width;
+        int height = slot.Height + (window.Bottom - window.Top) - visible.Height;
         return SetWindowPos(handle, 0, left - (visible.Left - window.Left), top - (visible.Top - window.Top), width, height, NoZOrder | NoActivate | NoOwnerZOrder)
             ? null
             : "Windows refused to move a table. Both apps should run at the same permission level.";
@@ -181,5 +175,4 @@ internal sealed class TableTilingEngine(Func<IReadOnlyList<PokerTable>> scan, bo
     [DllImport("user32.dll")] private static extern bool GetWindowRect(nint window, out Rect rect);
     [DllImport("user32.dll")] private static extern bool IsIconic(nint window);
     [DllImport("user32.dll")] private static extern bool SetWindowPos(nint window, nint insertAfter, int x, int y, int width, int height, uint flags);
-    [DllImport("dwmapi.dll")] private static extern int DwmGetWindowAttribute(nint window, int attribute, out Rect rect, int size);
 }
