@@ -1,4 +1,4 @@
-// STAND-IN: not the seller's licence service, which cannot be had here. It listens on 127.0.0.1
+// STAND-IN: not the seller's licence service, which cannot be had here. It listens on localhost
 // and answers the app's sign-in, refresh and sign-out requests the way a refusing service does, so
 // the login window and licence checks can be run end to end. It never grants a licence.
 // Given a package file and its version, it also serves GET /releases/latest.json, the release
@@ -26,9 +26,9 @@ if (args.Length >= 3)
 }
 
 using var listener = new HttpListener();
-listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+listener.Prefixes.Add($"http://localhost:{port}/");
 listener.Start();
-Console.WriteLine($"Licence service stand-in on http://127.0.0.1:{port}/ (every licence request is refused)");
+Console.WriteLine($"Licence service stand-in on http://localhost:{port}/ (every licence request is refused)");
 
 while (true)
 {
