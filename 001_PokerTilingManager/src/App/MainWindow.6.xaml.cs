@@ -319,7 +319,7 @@ public partial class MainWindow : Window
 		bool hadSettingsWarning = _settingsWarning is not null;
 		var activeLayout = CaptureActiveLayout();
 		ReplaceActiveLayout(activeLayout);
-		if (_historyReady && recordHistory && !silent)
+		if (_historyReady && recordHistory)
 			_editHistory.Record(CaptureLayoutSnapshot());
 		UpdateHistoryButtons();
 		RefreshLayoutMonitorWarning();

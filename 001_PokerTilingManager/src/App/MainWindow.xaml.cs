@@ -163,9 +163,9 @@ public partial class MainWindow : Window {
             OpenApprovedPartner(args.Uri);
         };
         webView.NavigationCompleted += (_, args) => {
-            // Completion of the blanking page is ignored so that stopping playback never shows the
-            // failure fallback.
-            if (_closed || webView.Source == "about:blank") {
+            // Completion of the blanking page, and of a navigation cancelled above, is ignored so
+            // that stopping playback or opening a link never shows the failure fallback.
+            if (_closed || webView.Source == "about:blank" || args.WebErrorStatus == Microsoft.Web.WebView2.Core.CoreWebView2WebErrorStatus.OperationCanceled) {
                 return;
             }
 

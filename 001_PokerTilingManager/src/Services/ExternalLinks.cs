@@ -21,9 +21,7 @@ internal static class ExternalLinks
     /// <summary>False when the key is unknown, the address is not https, or no browser could be started.</summary>
     internal static bool TryOpen(string keyOrUrl)
     {
-        var address = keyOrUrl == "Download"
-            ? ProductConfiguration.Load().LatestReleaseUrl is { } latest && IsHttps(latest) ? latest : DownloadPage
-            : Named.GetValueOrDefault(keyOrUrl) ?? keyOrUrl;
+        var address = keyOrUrl == "Download" ? DownloadPage : Named.GetValueOrDefault(keyOrUrl) ?? keyOrUrl;
         if (!IsHttps(address)) return false;
         try
         {

@@ -29,9 +29,13 @@ internal sealed class TableTilingEngine(Func<IReadOnlyList<PokerTable>> scan, bo
 
     public int PinCount => _pins.Count;
 
-    /// <summary>A new layout releases every assignment and pin; the same layout keeps the spaces that still exist.</summary>
+    /// <summary>
+    /// A new layout releases every assignment and pin; the same layout keeps the spaces that still
+    /// exist, followed by SpaceId to their new numbers when spaces were renumbered.
+    /// </summary>
     public void Configure(string monitor, IEnumerable<TilingSlot> slots, IEnumerable<int> priority, string layoutId)
     {
+        var previous = _slots;
         _slots = AssignMonitorToLegacySlots(slots, monitor);
         _priority = priority.ToList();
         if (layoutId != _layoutId)
@@ -41,8 +45,14 @@ internal sealed class TableTilingEngine(Func<IReadOnlyList<PokerTable>> scan, bo
             _pins.Clear();
             return;
         }
-        foreach (var handle in _assignments.Where(pair => FindSlot(pair.Value) is null).Select(pair => pair.Key).ToArray()) _assignments.Remove(handle);
-        foreach (var handle in _pins.Where(pair => FindSlot(pair.Value) is null).Select(pair => pair.Key).ToArray()) _pins.Remove(handle);
+        foreach (var held in new[] { _assignments, _pins })
+            foreach (var (handle, number) in held.ToArray())
+            {
+                var spaceId = previous.FirstOrDefault(slot => slot.Slot == number)?.SpaceId;
+                var space = spaceId is null ? FindSlot(number) : _slots.FirstOrDefault(slot => slot.SpaceId == spaceId);
+                if (space is null) held.Remove(handle);
+                else held[handle] = space.Slot;
+            }
     }
 
     /// <summary>Pausing releases the assignments; pins are kept for the next start.</summary>
