@@ -24,9 +24,10 @@ internal static class Program
         // still open.
         UpdatePackagePolicy.VerifyArchiveAsync(plan.ArchivePath, plan.Package).GetAwaiter().GetResult();
         // Start time and executable path must both match, so a reused process ID is not taken for
-        // the running copy. GetProcessById throws ArgumentException when the process has already
-        // exited, and the install then goes on.
-        try { using Process old = Process.GetProcessById(plan.ProcessId); if (old.StartTime.ToUniversalTime().Ticks != plan.ProcessStartedUtcTicks || !string.Equals(old.MainModule?.FileName, plan.PreviousExecutable, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException(); if (!old.WaitForExit(120_000)) throw new IOException("Application has not closed."); } catch (ArgumentException) { }
+        // the running copy: the old copy has then closed, and the install goes on without waiting.
+        // GetProcessById throws ArgumentException when the process has already exited, and the
+        // install then goes on too.
+        try { using Process old = Process.GetProcessById(plan.ProcessId); if (old.StartTime.ToUniversalTime().Ticks == plan.ProcessStartedUtcTicks && string.Equals(old.MainModule?.FileName, plan.PreviousExecutable, StringComparison.OrdinalIgnoreCase) && !old.WaitForExit(120_000)) throw new IOException("Application has not closed."); } catch (ArgumentException) { }
         string releases = Path.Combine(root, "Releases"); UpdatePackagePolicy.RejectReparseParents(releases);
         // The random suffix gives each attempt a new folder, as extraction requires.
         string destination = Path.Combine(releases, plan.Package.Version + "-" + Guid.NewGuid().ToString("N")); string executable = UpdatePackagePolicy.ExtractVerifiedArchive(plan.ArchivePath, destination, plan.Package.Version);
