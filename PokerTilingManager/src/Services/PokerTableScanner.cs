@@ -168,7 +168,7 @@ public sealed partial class PokerTableScanner : IDisposable
 
     internal static bool IsTableTitle(string title) =>
         !IsUtilityTitle(title)
-        && (RegexHelper.PokerTableHeaderRegex().IsMatch(title) || ProEmParsing.IsStakeTitle(title) || TableNumberRegex().IsMatch(title));
+        && (RegexHelper.PokerTableHeaderRegex().IsMatch(title) || StakeTitleParsing.IsStakeTitle(title) || TableNumberRegex().IsMatch(title));
 
     private static bool IsAutomaticTable(PokerClientIdentity identity, string title, string className) =>
         HasStructuralSignature(identity, className) && IsTableTitle(title);
