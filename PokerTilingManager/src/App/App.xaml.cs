@@ -89,7 +89,7 @@ public partial class App : global::System.Windows.Application
         }
 
         var previousMainWindow = MainWindow;
-        var designReviewStore = (SettingsStore?)null;
+        SettingsStore? designReviewStore = null;
         if (IsDesignReview)
         {
             try

@@ -120,9 +120,7 @@ public partial class MainWindow : Window
         public override string ToString() => Label;
     }
 
-    private sealed partial record SlotChoice(int Number, string Label);
-
-    private sealed partial record SlotChoice
+    private sealed record SlotChoice(int Number, string Label)
     {
         public override string ToString() => Label;
     }

@@ -27,10 +27,9 @@ public partial class MainWindow : Window
 		var canvasScreens = screens;
 		if (!string.IsNullOrWhiteSpace(_canvasViewDeviceName))
 		{
-			var focusedScreens = screens
+			canvasScreens = screens
 				.Where(screen => string.Equals(screen.DeviceName, _canvasViewDeviceName, StringComparison.OrdinalIgnoreCase))
 				.ToArray();
-			canvasScreens = focusedScreens;
 		}
 		// The remembered monitor is no longer connected, so the view falls back to all monitors
 		// and the picker goes back to its first entry.
@@ -89,13 +88,13 @@ public partial class MainWindow : Window
 		var selectedSlot = (PriorityList.SelectedItem as PriorityItem)?.Slot;
 		var selectedSlots = PriorityList.SelectedItems.OfType<PriorityItem>()
 			.Select(item => item.Slot).ToHashSet();
-		foreach (var window in _slots)
+		foreach (var slot in _slots)
 		{
 			// Preview screens use made-up bounds that real screens won't match, so the stored
 			// device name is used instead of resolving a live monitor.
 			var resolvedName = _canvasScreenOverride == null
-				? MonitorScreenResolver.FindForSlot(window)?.DeviceName
-				: window.MonitorDeviceName;
+				? MonitorScreenResolver.FindForSlot(slot)?.DeviceName
+				: slot.MonitorDeviceName;
 			var canvasScreen = canvasScreens
 				.FirstOrDefault(screen => string.Equals(screen.DeviceName, resolvedName, StringComparison.OrdinalIgnoreCase));
 			// Spaces on a monitor outside the current view, or on one that cannot be resolved, are
@@ -103,30 +102,30 @@ public partial class MainWindow : Window
 			if (canvasScreen == null) continue;
 			var monitor = canvasScreen.WorkingArea;
 			// A slot missing from _priority gets IndexOf -1, so its rank is 0.
-			var rank = _priority.IndexOf(window.Slot) + 1;
+			var rank = _priority.IndexOf(slot.Slot) + 1;
 
 			var element = new Grid
 			{
-				Width = Math.Max(1, window.Width * _canvasScale), Height = Math.Max(1, window.Height * _canvasScale),
-				Tag = window.Slot, ClipToBounds = true,
-				ToolTip = $"Space {window.Slot} · Priority {rank} · {MonitorLabel(window.MonitorDeviceName)} · {window.Width} × {window.Height} px"
+				Width = Math.Max(1, slot.Width * _canvasScale), Height = Math.Max(1, slot.Height * _canvasScale),
+				Tag = slot.Slot, ClipToBounds = true,
+				ToolTip = $"Space {slot.Slot} · Priority {rank} · {MonitorLabel(slot.MonitorDeviceName)} · {slot.Width} × {slot.Height} px"
 			};
 			element.Children.Add(new Border
 			{
-				Background = new SolidColorBrush(selectedSlots.Contains(window.Slot)
+				Background = new SolidColorBrush(selectedSlots.Contains(slot.Slot)
 					? Color.FromRgb(42, 78, 49) : Color.FromRgb(28, 48, 39)),
-				BorderBrush = selectedSlots.Contains(window.Slot) ? (Brush)FindResource("AccentBrush")
-					: new SolidColorBrush(Color.FromRgb(77, 112, 87)), BorderThickness = new Thickness(selectedSlots.Contains(window.Slot) ? 2 : 1),
+				BorderBrush = selectedSlots.Contains(slot.Slot) ? (Brush)FindResource("AccentBrush")
+					: new SolidColorBrush(Color.FromRgb(77, 112, 87)), BorderThickness = new Thickness(selectedSlots.Contains(slot.Slot) ? 2 : 1),
 				Child = new TextBlock
 				{
-					Text = $"Space {window.Slot} · #{rank}\n{window.Width} × {window.Height}",
+					Text = $"Space {slot.Slot} · #{rank}\n{slot.Width} × {slot.Height}",
 					Foreground = Brushes.White, FontSize = 11, TextAlignment = TextAlignment.Center, VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap,
 					IsHitTestVisible = false
 				}, IsHitTestVisible = false, CornerRadius = new CornerRadius(7)
 			});
 			// This transparent thumb covers the whole space and handles moving. The resize thumb
 			// sits above it in the bottom-right corner.
-			var move = new Thumb { Cursor = Cursors.SizeAll, Background = Brushes.Transparent, Opacity = 0.01, Tag = window.Slot };
+			var move = new Thumb { Cursor = Cursors.SizeAll, Background = Brushes.Transparent, Opacity = 0.01, Tag = slot.Slot };
 			move.DragStarted += SlotDrag_Started;
 			move.DragDelta += SlotMove_DragDelta; move.DragCompleted += SlotMove_DragCompleted;
 			element.Children.Add(move);
@@ -134,19 +133,19 @@ public partial class MainWindow : Window
 			{
 				Width = 14, Height = 14, HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom,
 				Cursor = Cursors.SizeNWSE, Background = (Brush)FindResource("AccentBrush"), BorderBrush = Brushes.White, BorderThickness = new Thickness(1),
-				Tag = window.Slot
+				Tag = slot.Slot
 			};
 			resize.DragDelta += SlotResize_DragDelta; resize.DragStarted += SlotDrag_Started; resize.DragCompleted += SlotResize_DragCompleted;
 			Panel.SetZIndex(resize, 3);
 			element.Children.Add(resize);
 			// Adjacent controls appear only when this space is the single selected one.
-			AddAdjacentControls(element, window, selectedSlots.Count == 1 && selectedSlots.Contains(window.Slot));
+			AddAdjacentControls(element, slot, selectedSlots.Count == 1 && selectedSlots.Contains(slot.Slot));
 
-			Canvas.SetLeft(element, (monitor.Left + window.X - _desktopLeft) * _canvasScale);
-			Canvas.SetTop(element, (monitor.Top + window.Y - _desktopTop) * _canvasScale);
+			Canvas.SetLeft(element, (monitor.Left + slot.X - _desktopLeft) * _canvasScale);
+			Canvas.SetTop(element, (monitor.Top + slot.Y - _desktopTop) * _canvasScale);
 			// The focused space is drawn above all others. The rest are stacked by rank, so a
 			// higher-numbered rank is drawn on top.
-			Panel.SetZIndex(element, window.Slot == selectedSlot ? 1000 : 100 + rank);
+			Panel.SetZIndex(element, slot.Slot == selectedSlot ? 1000 : 100 + rank);
 			MonitorCanvas.Children.Add(element);
 		}
 	}

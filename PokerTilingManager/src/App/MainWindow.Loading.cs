@@ -19,8 +19,8 @@ public partial class MainWindow : Window
     private List<TableHotkeyBinding> _tableHotkeyBindings = TableHotkeys.Defaults();
     private string _pinPickerSignature = "";
     private List<CapturedTable> _reviewCapturedTables = [];
-    private readonly List<(TextBox Title, TextBox Min, ComboBox Resize)> _ruleEditors = [];
-    private readonly List<(TableHotkeyAction Action, ComboBox Key, ComboBox Monitor)> _hotkeyEditors = [];
+    private readonly List<(TextBox Minimum, TextBox Maximum, ComboBox Layout)> _ruleEditors = [];
+    private readonly List<(TableHotkeyAction Action, ComboBox Key, ComboBox? Layout)> _hotkeyEditors = [];
     private readonly CancellationTokenSource _updateCheckCancellation = new();
     private readonly PokerTableScanner _scanner = new();
     private readonly DispatcherTimer _tilingTimer = new() { Interval = TimeSpan.FromMilliseconds(250) };
@@ -31,7 +31,7 @@ public partial class MainWindow : Window
     private readonly List<TilingSlot> _slots = [];
     private readonly List<int> _priority = [];
     private readonly List<TilingLayout> _layouts = [];
-    private string _activeLayoutId = "default";
+    private string _activeLayoutId = TilingLayoutProfiles.DefaultLayoutId;
     private double _canvasScale = 1;
 
     public event EventHandler? SignedOut;
@@ -342,7 +342,7 @@ public partial class MainWindow : Window
         // empty string.
         var primaryMonitor = string.IsNullOrWhiteSpace(layout.MonitorDeviceName)
             ? SelectedMonitor()?.DeviceName ?? string.Empty
-            : layout.MonitorDeviceName!;
+            : layout.MonitorDeviceName;
         var legacySlots = TableTilingEngine.AssignMonitorToLegacySlots(layout.EffectiveSlots, primaryMonitor);
         _slots.AddRange(legacySlots.Select(slot => MonitorScreenResolver.RestoreSlot(slot, MonitorScreenResolver.Snapshot())));
         EnsureSpaceIds();

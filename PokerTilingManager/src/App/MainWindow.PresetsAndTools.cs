@@ -30,14 +30,9 @@ using RadioButton = System.Windows.Controls.RadioButton;
 using Path = System.IO.Path;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
-using EllipseR = System.Windows.Shapes.Ellipse;
-using RectR = System.Windows.Shapes.Rectangle;
-using PolyR = System.Windows.Shapes.Polygon;
 using Brush = System.Windows.Media.Brush;
-using Brushes2 = System.Windows.Media.Brushes;
 using Visibility = System.Windows.Visibility;
 using Rectangle = System.Windows.Shapes.Rectangle;
-using Path2 = System.Windows.Shapes.Path;
 using FontFamily = System.Windows.Media.FontFamily;
 using TextBox = System.Windows.Controls.TextBox;
 using MessageBox = System.Windows.MessageBox;
@@ -73,7 +68,7 @@ public partial class MainWindow : Window
             SelectedIndex = 0,
             Margin = new Thickness(0, 8, 0, 14)
         };
-        name = new TextBox { Text = "Screen preset", MaxLength = 50, Style = (Style)FindResource("Input"), Margin = new Thickness(0, 8, 0, 14) };
+        name = new TextBox { Text = "Screen preset", MaxLength = TilingLayoutProfiles.MaximumNameLength, Style = (Style)FindResource("Input"), Margin = new Thickness(0, 8, 0, 14) };
         summary = new TextBlock
         {
             TextWrapping = TextWrapping.Wrap,
@@ -116,7 +111,7 @@ public partial class MainWindow : Window
             ResizeMode = ResizeMode.CanResize,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Background = (Brush)FindResource("PanelBrush"),
-            Foreground = Brushes2.White,
+            Foreground = Brushes.White,
             Content = new ScrollViewer
             {
                 Content = panel,
@@ -130,7 +125,7 @@ public partial class MainWindow : Window
         {
             var validName = name.Text.Trim();
             // The trimmed name must contain text, and MaxLength already caps typing at 50.
-            if (string.IsNullOrWhiteSpace(validName) || name.Text.Length > 50)
+            if (string.IsNullOrWhiteSpace(validName) || name.Text.Length > TilingLayoutProfiles.MaximumNameLength)
             {
                 MessageBox.Show("Enter a descriptive layout name up to 50 characters.", "Layout name needed", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
@@ -203,9 +198,9 @@ public partial class MainWindow : Window
         foreach (var screen in screens)
         {
             var area = screen.WorkingArea;
-            Add(area.Left - left, area.Top - top, area.Width, area.Height, (Brush)FindResource("PanelBrush"), Brushes2.Gray);
+            Add(area.Left - left, area.Top - top, area.Width, area.Height, (Brush)FindResource("PanelBrush"), Brushes.Gray);
             foreach (var slot in slots.Where(s => s.MonitorDeviceName == screen.DeviceName))
-                Add(area.Left - left + slot.X, area.Top - top + slot.Y, slot.Width, slot.Height, (Brush)FindResource("AccentBrush"), Brushes2.White);
+                Add(area.Left - left + slot.X, area.Top - top + slot.Y, slot.Width, slot.Height, (Brush)FindResource("AccentBrush"), Brushes.White);
         }
     }
 

@@ -323,7 +323,7 @@ public partial class MainWindow : Window
 			_editHistory.Record(CaptureLayoutSnapshot());
 		UpdateHistoryButtons();
 		RefreshLayoutMonitorWarning();
-		var layoutSnapshots = _layouts.Select(static layout => layout).ToList();
+		var layoutSnapshots = _layouts.ToList();
 		await _settingsStore.SaveAsync(new TilingSettings(
 			_engine.IsEnabled,
 			activeLayout.MonitorDeviceName,

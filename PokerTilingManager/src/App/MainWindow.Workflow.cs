@@ -16,8 +16,7 @@ public partial class MainWindow : Window
 
         private Button ToolButton(string label, bool primary)
         {
-            var button = new Button { Content = label, Style = (Style)FindResource(primary ? "PrimaryButton" : "SubtleButton"), Margin = new Thickness(0, 0, 8, 6) };
-            return button;
+            return new Button { Content = label, Style = (Style)FindResource(primary ? "PrimaryButton" : "SubtleButton"), Margin = new Thickness(0, 0, 8, 6) };
         }
 
         private void AddRuleEditor(AutomaticLayoutRule rule)
@@ -52,7 +51,7 @@ public partial class MainWindow : Window
             foreach (var editor in _ruleEditors)
             {
                 // One incomplete row aborts the whole save, and the earlier rules stay in effect.
-                if (!int.TryParse(editor.Item1.Text, out var minimum) || !int.TryParse(editor.Item2.Text, out var maximum) || editor.Item3.SelectedItem is not LayoutItem item)
+                if (!int.TryParse(editor.Minimum.Text, out var minimum) || !int.TryParse(editor.Maximum.Text, out var maximum) || editor.Layout.SelectedItem is not LayoutItem item)
                 {
                     AutoRulesStatus.Text = "Enter minimum and maximum table counts and select a saved layout for each range.";
                     return;
@@ -143,7 +142,7 @@ public partial class MainWindow : Window
             var panel = new StackPanel { Margin = new Thickness(24) };
             panel.Children.Add(new TextBlock { Text = $"Capture {slots.Count} open table(s)", FontSize = 22, FontWeight = FontWeights.SemiBold });
             panel.Children.Add(new TextBlock { Text = "Current positions and sizes will become a NEW layout. Overlaps are preserved. Tiling stays paused; no poker windows will move. Capture again if you rearrange tables after opening this dialog.", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 12, 0, 12) });
-            var name = new TextBox { Text = TilingLayoutProfiles.NextNewLayoutName(_layouts), MaxLength = 50, Style = (Style)FindResource("Input") };
+            var name = new TextBox { Text = TilingLayoutProfiles.NextNewLayoutName(_layouts), MaxLength = TilingLayoutProfiles.MaximumNameLength, Style = (Style)FindResource("Input") };
             panel.Children.Add(name);
             panel.Children.Add(new TextBlock { Text = string.Join('\n', slots.GroupBy(s => s.MonitorDeviceName).Select(g => $"{MonitorLabel(g.Key)}: {g.Count()} spaces")), Margin = new Thickness(0, 12, 0, 12) });
             var feedback = new TextBlock { TextWrapping = TextWrapping.Wrap }; panel.Children.Add(feedback);
@@ -193,10 +192,10 @@ public partial class MainWindow : Window
             var bindings = new List<TableHotkeyBinding>();
             foreach (var editor in _hotkeyEditors)
             {
-                // Item3 is null for actions that have no layout picker; those bindings get an
+                // Layout is null for actions that have no layout picker; those bindings get an
                 // empty layout id.
-                if (editor.Item2.SelectedItem is not KeyChoice key || (editor.Item3 is not null && editor.Item3.SelectedItem is not LayoutItem)) { HotkeysStatus.Text = "Choose a key and, for direct switching, a saved layout."; return; }
-                bindings.Add(new TableHotkeyBinding(editor.Item1, key.Value, (editor.Item3?.SelectedItem as LayoutItem)?.Id ?? ""));
+                if (editor.Key.SelectedItem is not KeyChoice key || (editor.Layout is not null && editor.Layout.SelectedItem is not LayoutItem)) { HotkeysStatus.Text = "Choose a key and, for direct switching, a saved layout."; return; }
+                bindings.Add(new TableHotkeyBinding(editor.Action, key.Value, (editor.Layout?.SelectedItem as LayoutItem)?.Id ?? ""));
             }
             if (!TableHotkeys.Validate(bindings)) { HotkeysStatus.Text = "Each action needs a different shortcut key."; return; }
             _tableHotkeyBindings = bindings;

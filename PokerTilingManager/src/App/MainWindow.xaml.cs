@@ -26,7 +26,7 @@ namespace PokerTilingManager.App;
 
 public partial class MainWindow : Window {
 
-    private System.Threading.Tasks.Task? _homeBrowserInitialization;
+    private Task? _homeBrowserInitialization;
     private bool _historyReady;
     private bool _automaticLayoutsEnabled;
     private bool _automaticFrozen;
@@ -36,7 +36,7 @@ public partial class MainWindow : Window {
     private long _lastWorkflowTick;
     private IReadOnlyList<PokerTable>? _reviewSampleTables;
     private bool _updateInstalling;
-    private LicensingSession? _session;
+    private LicensingSession _session;
     private readonly LicensingClient _licensingClient;
     private readonly SecureSessionStore _sessionStore;
     private readonly SettingsStore _settingsStore;
@@ -73,7 +73,7 @@ public partial class MainWindow : Window {
         await ShowPartnerHomeAsync();
     }
 
-    private async System.Threading.Tasks.Task ShowPartnerHomeAsync() {
+    private async Task ShowPartnerHomeAsync() {
         if (_closed || HomePage.Visibility != Visibility.Visible) {
             return;
         }
@@ -107,7 +107,7 @@ public partial class MainWindow : Window {
         }
     }
 
-    private async System.Threading.Tasks.Task InitializePartnerBrowserAsync() {
+    private async Task InitializePartnerBrowserAsync() {
         var dataDirectory = System.IO.Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "PokerTilingManager",
@@ -237,7 +237,7 @@ public partial class MainWindow : Window {
         await ApplyHistoryAsync(_editHistory.Redo());
     }
 
-    private async System.Threading.Tasks.Task ApplyHistoryAsync(LayoutSnapshot? snapshot) {
+    private async Task ApplyHistoryAsync(LayoutSnapshot? snapshot) {
         if (snapshot is null) {
             return;
         }

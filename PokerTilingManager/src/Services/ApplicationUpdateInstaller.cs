@@ -4,19 +4,19 @@ using System.Net.Http;
 using System.Text.Json;
 using PokerTilingManager.Updates;
 namespace PokerTilingManager.Services;
-internal sealed record ApplicationUpdateResult(ApplicationUpdateState State,string LatestVersion,PokerTilingManager.Updates.VerifiedUpdatePackage? Package=null);
+internal sealed record ApplicationUpdateResult(ApplicationUpdateState State,string LatestVersion,VerifiedUpdatePackage? Package=null);
 
 /// <summary>Downloads, verifies, extracts, and prepares an application update for an external updater.</summary>
 internal sealed class ApplicationUpdateInstaller
 {
- internal async Task<string> PrepareAsync(PokerTilingManager.Updates.VerifiedUpdatePackage package,IProgress<int> progress,CancellationToken cancellation)
+ internal async Task<string> PrepareAsync(VerifiedUpdatePackage package,IProgress<int> progress,CancellationToken cancellation)
  {
   // Equal or older versions are refused, not only malformed manifests.
-  if(!PokerTilingManager.Updates.UpdatePackagePolicy.ValidManifest(package)||ApplicationUpdateService.CompareVersions(new ApplicationUpdateService().InstalledVersion,package.Version)!=ApplicationUpdateState.UpdateAvailable)
+  if(!UpdatePackagePolicy.ValidManifest(package)||ApplicationUpdateService.CompareVersions(new ApplicationUpdateService().InstalledVersion,package.Version)!=ApplicationUpdateState.UpdateAvailable)
    throw new InvalidDataException("Only a newer official release can be installed.");
   // Each attempt gets a fresh GUID folder, so CreateNew never meets files left by an earlier run.
   string folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"PokerTilingManager","Updates",Guid.NewGuid().ToString("N"));
-  PokerTilingManager.Updates.UpdatePackagePolicy.RejectReparseParents(folder);
+  UpdatePackagePolicy.RejectReparseParents(folder);
   Directory.CreateDirectory(folder);string archive=Path.Combine(folder,"package.zip");
   using HttpClient client=new(new HttpClientHandler{AllowAutoRedirect=false}){Timeout=TimeSpan.FromMinutes(5)};
   using HttpResponseMessage response=await client.GetAsync(package.Url,HttpCompletionOption.ResponseHeadersRead,cancellation);
@@ -36,11 +36,11 @@ internal sealed class ApplicationUpdateInstaller
     await output.WriteAsync(buffer.AsMemory(0,read),cancellation);progress.Report((int)(count*100/package.Bytes));
    }
   }
-  await PokerTilingManager.Updates.UpdatePackagePolicy.VerifyArchiveAsync(archive,package,cancellation);
-  await Task.Run(()=>PokerTilingManager.Updates.UpdatePackagePolicy.ExtractVerifiedArchive(archive,Path.Combine(folder,"validated"),package.Version),cancellation);
+  await UpdatePackagePolicy.VerifyArchiveAsync(archive,package,cancellation);
+  await Task.Run(()=>UpdatePackagePolicy.ExtractVerifiedArchive(archive,Path.Combine(folder,"validated"),package.Version),cancellation);
   using Process current=Process.GetCurrentProcess();
   // Id and start time together identify this process even if the id is later reused.
-  var plan=new PokerTilingManager.Updates.UpdateInstallPlan(package,archive,Environment.ProcessPath??throw new IOException("Application path unavailable."),current.Id,current.StartTime.ToUniversalTime().Ticks);
+  var plan=new UpdateInstallPlan(package,archive,Environment.ProcessPath??throw new IOException("Application path unavailable."),current.Id,current.StartTime.ToUniversalTime().Ticks);
   string planPath=Path.Combine(folder,"install.json");
   await File.WriteAllTextAsync(planPath,JsonSerializer.Serialize(plan),cancellation);return planPath;
  }
